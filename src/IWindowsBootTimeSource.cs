@@ -1,0 +1,6 @@
+namespace SylaNor.ResponseService;
+
+internal interface IWindowsBootTimeSource
+{
+    DateTimeOffset ReadLastBootTimeUtc();
+}

@@ -1,0 +1,3 @@
+namespace SylaNor.ResponseService;
+
+public enum RiskClass { R0, R1 }
