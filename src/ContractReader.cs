@@ -132,7 +132,7 @@ internal static class ContractReader
         return parsed;
     }
 
-    public static string OneOf(JsonElement parent, string property, string[] allowed)
+    public static string OneOf(JsonElement parent, string property, params string[] allowed)
     {
         var value = Text(parent, property, 1, 256);
         if (!allowed.Contains(value, StringComparer.Ordinal))

@@ -133,3 +133,9 @@ public sealed record ActionEnvelope(
         return parsed;
     }
 }
+
+/// <summary>The start: the Windows service host, its composition and the pipe loop.</summary>
+public static class Program
+{
+    public static void Main(string[] args) => throw new NotImplementedException("issue 9");
+}

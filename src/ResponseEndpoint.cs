@@ -118,10 +118,10 @@ public sealed class ResponseEndpoint
             }
             // Any other operation value, including a missing one, is handled as a signed action,
             // which carries the full signature check.
-            var request = SignedActionRequest.Parse(frame);
-            _verifier.Verify(request, challenge, callerSid);
-            var receipt = await _broker.ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
-            await WriteAuthenticatedAsync(pipe, "action_receipt", new { accepted = true, receipt }, challenge, callerSid, request.RequestId, cancellationToken).ConfigureAwait(false);
+            var actionRequest = SignedActionRequest.Parse(frame);
+            _verifier.Verify(actionRequest, challenge, callerSid);
+            var receipt = await _broker.ExecuteAsync(actionRequest, cancellationToken).ConfigureAwait(false);
+            await WriteAuthenticatedAsync(pipe, "action_receipt", new { accepted = true, receipt }, challenge, callerSid, actionRequest.RequestId, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception error) when (error is ContractException or AuthorizationException or IdempotencyException or ReplayException or ContainmentException or IdentityRotationException)
         {

@@ -141,3 +141,14 @@ public sealed class SigningKeyOptions
     public string PublicKeyPem { get; init; } = string.Empty;
     public bool Active { get; init; } = true;
 }
+
+public sealed class TaskPolicySigningKeyOptions
+{
+    public string KeyId { get; init; } = string.Empty;
+    /// <summary>Always task_policy; task policy keys never sign requests.</summary>
+    public string Purpose { get; init; } = string.Empty;
+    /// <summary>The tenant whose task policy this key signs.</summary>
+    public string Subject { get; init; } = string.Empty;
+    public string PublicKeyPem { get; init; } = string.Empty;
+    public bool Active { get; init; } = true;
+}

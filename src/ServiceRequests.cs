@@ -32,6 +32,24 @@ public sealed record StatusRequest(Guid RequestId, string Challenge)
     }
 }
 
+/// <summary>Reads a capability query; the same contract as StatusRequest with its own operation.</summary>
+public sealed record CapabilityRequest(Guid RequestId, string Challenge)
+{
+    public static CapabilityRequest Parse(ReadOnlySpan<byte> utf8)
+    {
+        using var document = JsonDocument.Parse(utf8.ToArray(), new JsonDocumentOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = 8 });
+        var root = document.RootElement;
+        CanonicalJson.Validate(root);
+        ContractReader.ExactObject(root, "capability request", ["protocol_version", "request_id", "challenge", "operation"]);
+        ContractReader.RequireLiteral(root, "protocol_version", "sylanor-response-ipc-v1");
+        ContractReader.RequireLiteral(root, "operation", "get_capabilities");
+        var challenge = ContractReader.Text(root, "challenge", 43, 43);
+        if (!Base64Url.TryDecode(challenge, out var challengeBytes) || challengeBytes.Length != 32)
+            throw new ContractException("challenge must be a 256-bit base64url value.");
+        return new(ContractReader.Guid(root, "request_id"), challenge);
+    }
+}
+
 /// <summary>
 /// Reads a status query for one action, named by its id and by a SHA-256 digest read through
 /// ContractReader.Sha256.

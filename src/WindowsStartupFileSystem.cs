@@ -203,7 +203,7 @@ public sealed class WindowsStartupFileSystem : IStartupFileSystem
             FileReadAttributes,
             FileShare.Read | FileShare.Write | FileShare.Delete,
             LocalPathTargetKind.Any,
-            followLastReparse: false,
+            sequential: false,
             out _);
         return handle is not null;
     }

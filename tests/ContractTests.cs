@@ -1,0 +1,5 @@
+namespace SylaNor.ResponseService.Tests;
+
+public sealed class ContractTests
+{
+}
