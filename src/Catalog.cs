@@ -185,13 +185,16 @@ public static class Catalog
         }
     }
 
+    /// <summary>The startup file types PERSISTENCE_STARTUP_FILE_DISABLE may name, lowercase.</summary>
+    internal static readonly string[] StartupFileTypes = [".lnk", ".url", ".exe", ".com", ".bat", ".cmd", ".ps1", ".vbs", ".js"];
+
     /// <summary>
     /// Accepts only a fixed set of launchable or shortcut extensions, compared after lowercasing.
     /// </summary>
     private static void ValidateStartupPath(string path)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
-        if (!new[] { ".lnk", ".url", ".exe", ".com", ".bat", ".cmd", ".ps1", ".vbs", ".js" }.Contains(extension))
+        if (!StartupFileTypes.Contains(extension))
             throw new ContractException("Startup file type is outside the closed beta catalog.");
         // Forward slashes become backslashes so that a mixed-separator path cannot slip past the
         // prefix and ".." checks below.
