@@ -1,4 +1,10 @@
+using System.IO.Pipes;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using SylaNor.ResponseService.Protection;
 
 namespace SylaNor.ResponseService;
 
@@ -137,5 +143,96 @@ public sealed record ActionEnvelope(
 /// <summary>The start: the Windows service host, its composition and the pipe loop.</summary>
 public static class Program
 {
-    public static void Main(string[] args) => throw new NotImplementedException("issue 9");
+    public const string ServiceName = "SylaNorResponseService";
+
+    public static int Main(string[] args)
+    {
+        // The content root is the program's own folder, where a service manager start finds
+        // appsettings.json as well as dotnet run does.
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        builder.Services.AddWindowsService(service => service.ServiceName = ServiceName);
+        var options = builder.Configuration.GetSection(ServiceOptions.SectionName).Get<ServiceOptions>() ?? new ServiceOptions();
+        if (builder.Environment.IsProduction())
+        {
+            // A deployment that fails a production rule never composes anything.
+            try { options.ValidateProduction(); }
+            catch (Exception error) when (error is PlatformNotSupportedException or InvalidOperationException)
+            {
+                Console.Error.WriteLine(error.Message);
+                return 1;
+            }
+        }
+        builder.Services.AddSingleton(options);
+        builder.Services.AddSingleton(provider => Compose(options, provider.GetRequiredService<IHostApplicationLifetime>()));
+        builder.Services.AddHostedService<PipeListener>();
+        using var host = builder.Build();
+        host.Run();
+        return 0;
+    }
+
+    private static ResponseEndpoint Compose(ServiceOptions options, IHostApplicationLifetime lifetime)
+    {
+        var keyProtector = new DpapiKeyProtector();
+        var directoryProtector = new AclVaultDirectoryProtector();
+        var bootIdentity = new WindowsBootIdentityProvider();
+        var identity = ServiceIdentity.LoadOrCreate(options, keyProtector);
+        var ledger = new DurableLedger(options.LedgerPath, keyProtector, identity);
+        var vault = new ResponseVault(options.VaultPath, options.StagingPath, keyProtector, directoryProtector,
+            options.MinimumFreeBytes, options.MaximumVaultBytes, options.MaximumSourceBytes, identity,
+            options.MaximumRetainedActions, TimeSpan.FromDays(options.MaximumRetentionDays),
+            retentionEligibility: ledger.IsVaultRetentionEligible);
+        var fileSystem = new WindowsStartupFileSystem();
+        var startupAdapter = new StartupContainmentAdapter(fileSystem,
+            new WindowsStartupNamespacePolicy(options.DeniedStartupSha256), vault, ledger, options.MaximumSourceBytes);
+        var userFilePolicy = new WindowsUserFileNamespacePolicy(options.DeniedUserFileSha256);
+        var userFileAdapter = new UserFileContainmentAdapter(fileSystem, userFilePolicy, vault, ledger, options.MaximumSourceBytes);
+        var actionStore = new LocalUserActionStore(options.LocalActionPath, keyProtector, directoryProtector);
+        // WMI and the Task Scheduler COM object are read from a multithreaded apartment.
+        var executor = new BoundedNativeReadExecutor(TimeSpan.FromSeconds(10), ApartmentState.MTA);
+        var taskPolicy = new SignedTaskPreviewPolicyVerifier(options.TaskPolicySigningKeys, options.SigningKeys,
+            options.TenantId, options.DeviceId, options.PolicyVersion);
+        var readOnlyAdapters = ReadOnlyActionAdapter.CreateAll(new WindowsDefenderWmiSource(),
+            new WindowsRegistryPersistenceSource(), new WindowsTaskSchedulerComSource(), taskPolicy, fileSystem, identity, executor);
+        var verifier = new SignedRequestVerifier(options, bootIdentity);
+        var broker = new ResponseBroker(ledger, startupAdapter, readOnlyAdapters);
+        var rotationManager = new ServiceIdentityRotationManager(options, verifier, identity, applicationLifetime: lifetime);
+        var localUserQuarantine = new LocalUserQuarantineCoordinator(options, userFilePolicy, fileSystem, userFileAdapter,
+            actionStore, broker, ledger, identity, bootIdentity);
+        return new ResponseEndpoint(verifier, broker, startupAdapter, options, ledger, identity, bootIdentity,
+            identityRotationManager: rotationManager, localUserQuarantine: localUserQuarantine);
+    }
+}
+
+/// <summary>Creates each pipe instance, waits for its client and serves connections side by side.</summary>
+internal sealed class PipeListener(ServiceOptions options, ResponseEndpoint endpoint, ILogger<PipeListener> logger) : BackgroundService
+{
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        var factory = new NamedPipeFactory(options.PipeName, [options.RequireSingleDesktopSid()]);
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            var pipe = factory.Create();
+            try { await pipe.WaitForConnectionAsync(stoppingToken).ConfigureAwait(false); }
+            catch
+            {
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
+            _ = ServeAsync(pipe, stoppingToken);
+        }
+    }
+
+    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken stoppingToken)
+    {
+        await using (pipe.ConfigureAwait(false))
+        {
+            // One failed connection (a remote or vanished client, a broken pipe) never stops the
+            // listener; only its type is logged, never request content.
+            try { await endpoint.HandleAsync(pipe, stoppingToken).ConfigureAwait(false); }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                logger.LogWarning("A response pipe connection ended with {ErrorType}.", error.GetType().Name);
+            }
+        }
+    }
 }
