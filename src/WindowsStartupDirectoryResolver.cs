@@ -40,7 +40,7 @@ internal sealed class WindowsStartupDirectoryResolver : IStartupDirectoryResolve
             var expanded = value is not string text ? "%" : Environment.ExpandEnvironmentVariables(
                 text.Replace("%USERPROFILE%", profile, StringComparison.OrdinalIgnoreCase)
                     .Replace("%HOMEDRIVE%", Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar) ?? string.Empty, StringComparison.OrdinalIgnoreCase)
-                    .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.Length ?? 0)..], StringComparison.OrdinalIgnoreCase));
+                    .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar).Length ?? 0)..], StringComparison.OrdinalIgnoreCase));
             // A '%' left after expansion names an unknown variable.
             if (expanded.Contains('%') || !LocalPathPolicy.TryNormalize(expanded, out startup))
                 throw new ContainmentException("startup_folder_unavailable", "The approving user's Startup folder setting is unusable.");

@@ -46,7 +46,9 @@ internal sealed class WindowsTaskSchedulerComSource : ITaskSchedulerStatusSource
             task = folder.GetTask(taskUri[(separator + 1)..]);
             return new ScheduledTaskSnapshot(taskUri, (string)task.Xml, (bool)task.Enabled);
         }
-        catch (COMException error) when (error.HResult is FileNotFound or PathNotFound)
+        // A missing task may arrive as a COMException or, mapped from its HRESULT, as a file or
+        // directory not-found exception; both carry the same HRESULT.
+        catch (Exception error) when (error.HResult is FileNotFound or PathNotFound)
         {
             throw new NativeStatusUnavailableException("task_not_found");
         }

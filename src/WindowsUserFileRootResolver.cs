@@ -49,7 +49,7 @@ internal sealed class WindowsUserFileRootResolver : IUserFileRootResolver
             // "\Users\a".
             var expanded = value.Replace("%USERPROFILE%", profile, StringComparison.OrdinalIgnoreCase)
                 .Replace("%HOMEDRIVE%", Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar) ?? string.Empty, StringComparison.OrdinalIgnoreCase)
-                .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.Length ?? 0)..], StringComparison.OrdinalIgnoreCase);
+                .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar).Length ?? 0)..], StringComparison.OrdinalIgnoreCase);
             expanded = Environment.ExpandEnvironmentVariables(expanded);
             // A value that still holds '%' after expansion referenced an unknown variable and is
             // skipped.
