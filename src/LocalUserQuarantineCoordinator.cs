@@ -21,7 +21,7 @@ public sealed class LocalUserQuarantineCoordinator
     private readonly LocalUserActionStore _store;
     private readonly ResponseBroker _broker;
     private readonly DurableLedger _ledger;
-    private readonly ServiceIdentity _identity;
+    private readonly ResponseVault _vault;
     private readonly IBootIdentityProvider _bootIdentity;
     private readonly TimeProvider _timeProvider;
     private readonly object _gate = new();
@@ -37,7 +37,7 @@ public sealed class LocalUserQuarantineCoordinator
     public LocalUserQuarantineCoordinator(
         ServiceOptions options, WindowsUserFileNamespacePolicy policy, IStartupFileSystem fileSystem,
         UserFileContainmentAdapter adapter, LocalUserActionStore store, ResponseBroker broker,
-        DurableLedger ledger, ServiceIdentity identity, IBootIdentityProvider bootIdentity,
+        DurableLedger ledger, ResponseVault vault, IBootIdentityProvider bootIdentity,
         TimeProvider? timeProvider = null)
     {
         _options = options;
@@ -47,7 +47,7 @@ public sealed class LocalUserQuarantineCoordinator
         _store = store;
         _broker = broker;
         _ledger = ledger;
-        _identity = identity;
+        _vault = vault;
         _bootIdentity = bootIdentity;
         _timeProvider = timeProvider ?? TimeProvider.System;
     }
@@ -79,7 +79,7 @@ public sealed class LocalUserQuarantineCoordinator
         {
             ["eligible"] = true,
             ["endpoint_mutated"] = false,
-            ["target_id"] = _identity.OpaqueId("response-target", snapshot.Path, snapshot.VolumeSerial, snapshot.FileId, snapshot.Sha256),
+            ["target_id"] = _vault.TargetId(snapshot),
             ["sha256"] = snapshot.Sha256,
             ["size"] = snapshot.Size,
             ["state_sha256"] = snapshot.StateDigest(),

@@ -197,7 +197,7 @@ public static class Program
         var broker = new ResponseBroker(ledger, startupAdapter, readOnlyAdapters);
         var rotationManager = new ServiceIdentityRotationManager(options, verifier, identity, applicationLifetime: lifetime);
         var localUserQuarantine = new LocalUserQuarantineCoordinator(options, userFilePolicy, fileSystem, userFileAdapter,
-            actionStore, broker, ledger, identity, bootIdentity);
+            actionStore, broker, ledger, vault, bootIdentity);
         return new ResponseEndpoint(verifier, broker, startupAdapter, options, ledger, identity, bootIdentity,
             identityRotationManager: rotationManager, localUserQuarantine: localUserQuarantine);
     }

@@ -25,7 +25,7 @@ public sealed class LocalUserQuarantineTests : IDisposable
         var adapter = new UserFileContainmentAdapter(fileSystem, policy, _support.Vault, _support.Ledger, options.MaximumSourceBytes);
         _coordinator = new LocalUserQuarantineCoordinator(options, policy, fileSystem, adapter,
             new LocalUserActionStore(options.LocalActionPath, _support.Protector, new SandboxVaultDirectoryProtector()),
-            new ResponseBroker(_support.Ledger, adapter, [], _support.Time), _support.Ledger, _support.Identity, _support.Boot, _support.Time);
+            new ResponseBroker(_support.Ledger, adapter, [], _support.Time), _support.Ledger, _support.Vault, _support.Boot, _support.Time);
         _file = Path.Combine(userRoot, "invoice.pdf.exe");
         File.WriteAllText(_file, "payload");
         _sha256 = Hex.Lower(SHA256.HashData(File.ReadAllBytes(_file)));
