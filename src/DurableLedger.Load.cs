@@ -15,7 +15,8 @@ public sealed partial class DurableLedger
     /// <summary>
     /// Replays every complete line, cuts off a torn last line, and then requires the log to end
     /// at the sealed head or exactly one record past it (the crash CommitRecord describes), in
-    /// which case the head is rewritten to the last record.
+    /// which case the head is rewritten to the last record. With no sealed head the log must be
+    /// empty or hold exactly one record, the same crash one past the empty ledger.
     /// </summary>
     private void LoadAndVerify()
     {
@@ -49,7 +50,9 @@ public sealed partial class DurableLedger
             if (!File.Exists(_headPath))
             {
                 if (_sequence == 0) return;
-                throw new LedgerException("The ledger has records but no sealed head.");
+                if (_sequence > 1) throw new LedgerException("The ledger has records but no sealed head.");
+                WriteSealedHead(new(HeadSchemaVersion, _sequence, _lastMac, _ledgerId));
+                return;
             }
             var head = ReadSealedHead();
             if (head.Sequence == _sequence && MacEquals(head.RecordMac, _lastMac)) return;

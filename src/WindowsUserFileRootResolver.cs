@@ -15,21 +15,7 @@ internal sealed class WindowsUserFileRootResolver : IUserFileRootResolver
 
     public IReadOnlyList<string> ResolveAllowedRoots(string sid)
     {
-        // Rejecting a malformed SID first keeps it out of the registry paths built below.
-        try { _ = new SecurityIdentifier(sid); }
-        catch (ArgumentException) { throw new ContainmentException("profile_unavailable", "The approving Windows identity is invalid."); }
-
-        using var profileKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-            "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList\\" + sid, false);
-        // The raw value is read unexpanded and then expanded by this process, so the result comes
-        // from machine variables, not the user's own environment.
-        var profileValue = profileKey?.GetValue("ProfileImagePath", null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
-        if (string.IsNullOrWhiteSpace(profileValue)
-            || !LocalPathPolicy.TryNormalize(Environment.ExpandEnvironmentVariables(profileValue), out var profile))
-        {
-            throw new ContainmentException("profile_unavailable", "The approving Windows profile is unavailable.");
-        }
-
+        var profile = ResolveProfile(sid);
         var candidates = new List<string>
         {
             Path.Combine(profile, "Desktop"),
@@ -44,13 +30,7 @@ internal sealed class WindowsUserFileRootResolver : IUserFileRootResolver
         foreach (var name in new[] { "Desktop", "Personal", "{374DE290-123F-4565-9164-39C4925E467B}", "Local AppData", "AppData" })
         {
             if (shellKey?.GetValue(name, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames) is not string value) continue;
-            // Per-user variables are replaced from the resolved profile before process expansion.
-            // For a profile C:\Users\a, %HOMEDRIVE% becomes "C:" and %HOMEPATH% becomes
-            // "\Users\a".
-            var expanded = value.Replace("%USERPROFILE%", profile, StringComparison.OrdinalIgnoreCase)
-                .Replace("%HOMEDRIVE%", Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar) ?? string.Empty, StringComparison.OrdinalIgnoreCase)
-                .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar).Length ?? 0)..], StringComparison.OrdinalIgnoreCase);
-            expanded = Environment.ExpandEnvironmentVariables(expanded);
+            var expanded = ExpandProfileVariables(value, profile);
             // A value that still holds '%' after expansion referenced an unknown variable and is
             // skipped.
             if (expanded.Contains('%') || !LocalPathPolicy.TryNormalize(expanded, out var absolute)) continue;
@@ -63,6 +43,37 @@ internal sealed class WindowsUserFileRootResolver : IUserFileRootResolver
             .Where(item => IsWithin(item, profile))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
+    }
+
+    /// <summary>The SID's ProfileList profile folder, expanded with this process's variables.</summary>
+    internal static string ResolveProfile(string sid)
+    {
+        // Rejecting a malformed SID first keeps it out of the registry paths built below.
+        try { _ = new SecurityIdentifier(sid); }
+        catch (ArgumentException) { throw new ContainmentException("profile_unavailable", "The approving Windows identity is invalid."); }
+
+        using var profileKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList\\" + sid, false);
+        // The raw value is read unexpanded and then expanded by this process, so the result comes
+        // from machine variables, not the user's own environment.
+        var profileValue = profileKey?.GetValue("ProfileImagePath", null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
+        if (string.IsNullOrWhiteSpace(profileValue)
+            || !LocalPathPolicy.TryNormalize(Environment.ExpandEnvironmentVariables(profileValue), out var profile))
+        {
+            throw new ContainmentException("profile_unavailable", "The approving Windows profile is unavailable.");
+        }
+        return profile;
+    }
+
+    internal static string ExpandProfileVariables(string value, string profile)
+    {
+        // Per-user variables are replaced from the resolved profile before process expansion.
+        // For a profile C:\Users\a, %HOMEDRIVE% becomes "C:" and %HOMEPATH% becomes
+        // "\Users\a".
+        var expanded = value.Replace("%USERPROFILE%", profile, StringComparison.OrdinalIgnoreCase)
+            .Replace("%HOMEDRIVE%", Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar) ?? string.Empty, StringComparison.OrdinalIgnoreCase)
+            .Replace("%HOMEPATH%", profile[(Path.GetPathRoot(profile)?.TrimEnd(Path.DirectorySeparatorChar).Length ?? 0)..], StringComparison.OrdinalIgnoreCase);
+        return Environment.ExpandEnvironmentVariables(expanded);
     }
 
     internal static bool IsWithin(string path, string root)

@@ -63,6 +63,7 @@ public sealed class DurableLedgerTests : IDisposable
     [InlineData("missing_head", -1)]
     [InlineData("torn_last_line", 2)]
     [InlineData("one_ahead_of_head", 3)]
+    [InlineData("crash_on_first_append", 1)]
     public void LoadRepairsOnlyACrashBoundary(string damage, long expectedSequence)
     {
         var ledger = Open();
@@ -79,6 +80,10 @@ public sealed class DurableLedgerTests : IDisposable
                 var crashing = Open(stage => { if (stage == "after_ledger_line_before_sealed_head") throw new IOException("crash"); });
                 Assert.Throws<IOException>(() => Append(crashing, 3));
                 break;
+            case "crash_on_first_append":
+                File.Delete(_path);
+                File.Delete(_path + ".head.sealed");
+                goto case "one_ahead_of_head";
         }
 
         if (expectedSequence < 0)
