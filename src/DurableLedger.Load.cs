@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace SylaNor.ResponseService;
@@ -55,8 +53,8 @@ public sealed partial class DurableLedger
                 return;
             }
             var head = ReadSealedHead();
-            if (head.Sequence == _sequence && MacEquals(head.RecordMac, _lastMac)) return;
-            if (head.Sequence + 1 == _sequence && MacEquals(head.RecordMac, macBeforeLast))
+            if (head.Sequence == _sequence && ServiceIdentity.FixedEquals(head.RecordMac, _lastMac)) return;
+            if (head.Sequence + 1 == _sequence && ServiceIdentity.FixedEquals(head.RecordMac, macBeforeLast))
             {
                 WriteSealedHead(new(HeadSchemaVersion, _sequence, _lastMac, _ledgerId));
                 return;
@@ -64,7 +62,4 @@ public sealed partial class DurableLedger
             throw new LedgerException("The ledger log does not end at its sealed head.");
         }
     }
-
-    private static bool MacEquals(string left, string right) =>
-        CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(left), Encoding.ASCII.GetBytes(right));
 }

@@ -5,7 +5,10 @@ namespace SylaNor.ResponseService;
 
 public sealed record StatusRequest(Guid RequestId, string Challenge)
 {
-    public static StatusRequest Parse(ReadOnlySpan<byte> utf8)
+    public static StatusRequest Parse(ReadOnlySpan<byte> utf8) => Parse(utf8, "status request", "get_service_status");
+
+    /// <summary>The contract every challenge-only query shares; only its name and operation differ.</summary>
+    internal static StatusRequest Parse(ReadOnlySpan<byte> utf8, string name, string operation)
     {
         // utf8.ToArray() copies the span because JsonDocument.Parse has no span overload; the
         // document is disposed at the end of Parse, so nothing returned may hold a JsonElement
@@ -17,9 +20,9 @@ public sealed record StatusRequest(Guid RequestId, string Challenge)
         CanonicalJson.Validate(root);
         // The field set must match exactly: a missing or extra property fails here instead of
         // being ignored.
-        ContractReader.ExactObject(root, "status request", ["protocol_version", "request_id", "challenge", "operation"]);
+        ContractReader.ExactObject(root, name, ["protocol_version", "request_id", "challenge", "operation"]);
         ContractReader.RequireLiteral(root, "protocol_version", "sylanor-response-ipc-v1");
-        ContractReader.RequireLiteral(root, "operation", "get_service_status");
+        ContractReader.RequireLiteral(root, "operation", operation);
         // 43 characters is unpadded base64url for 32 bytes (32 * 4 / 3 = 42.67, rounded up to 43).
         // The decode check below still matters, since 43 characters can hold invalid symbols or
         // stray trailing bits.
@@ -37,16 +40,8 @@ public sealed record CapabilityRequest(Guid RequestId, string Challenge)
 {
     public static CapabilityRequest Parse(ReadOnlySpan<byte> utf8)
     {
-        using var document = JsonDocument.Parse(utf8.ToArray(), new JsonDocumentOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = 8 });
-        var root = document.RootElement;
-        CanonicalJson.Validate(root);
-        ContractReader.ExactObject(root, "capability request", ["protocol_version", "request_id", "challenge", "operation"]);
-        ContractReader.RequireLiteral(root, "protocol_version", "sylanor-response-ipc-v1");
-        ContractReader.RequireLiteral(root, "operation", "get_capabilities");
-        var challenge = ContractReader.Text(root, "challenge", 43, 43);
-        if (!Base64Url.TryDecode(challenge, out var challengeBytes) || challengeBytes.Length != 32)
-            throw new ContractException("challenge must be a 256-bit base64url value.");
-        return new(ContractReader.Guid(root, "request_id"), challenge);
+        var (requestId, challenge) = StatusRequest.Parse(utf8, "capability request", "get_capabilities");
+        return new(requestId, challenge);
     }
 }
 

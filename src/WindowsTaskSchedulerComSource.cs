@@ -1,13 +1,11 @@
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace SylaNor.ResponseService;
 
 /// <summary>A scheduled task as Task Scheduler defines it; XmlSha256 is what the policy proof binds.</summary>
 internal sealed record ScheduledTaskSnapshot(string TaskUri, string Xml, bool Enabled)
 {
-    public string XmlSha256 => Hex.Lower(SHA256.HashData(Encoding.UTF8.GetBytes(Xml)));
+    public string XmlSha256 => ReadOnlyFacts.Sha256(Xml);
 }
 
 /// <summary>Reads a task's definition through the Schedule.Service COM object.</summary>

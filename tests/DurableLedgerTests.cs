@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Microsoft.Extensions.Time.Testing;
-using SylaNor.ResponseService.Stubs;
 
 namespace SylaNor.ResponseService.Tests;
 
@@ -21,26 +19,14 @@ internal static class TestActions
 
 public sealed class DurableLedgerTests : IDisposable
 {
-    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory();
-    private readonly FakeTimeProvider _time = new(new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero));
-    private readonly FileKeyProtector _protector;
-    private readonly ServiceIdentity _identity;
+    private readonly TestSupport _support = new();
     private readonly string _path;
 
-    public DurableLedgerTests()
-    {
-        _protector = new FileKeyProtector(Path.Combine(_root.FullName, "protector.key"));
-        _identity = ServiceIdentity.LoadOrCreate(new ServiceOptions
-        {
-            IdentityPath = Path.Combine(_root.FullName, "identity.json"),
-            IdentityPinPath = Path.Combine(_root.FullName, "identity.pin.json")
-        }, _protector, sandbox: true, _time);
-        _path = Path.Combine(_root.FullName, "ledger", "remediation-v1.jsonl");
-    }
+    public DurableLedgerTests() => _path = _support.Options.LedgerPath;
 
-    public void Dispose() => _root.Delete(recursive: true);
+    public void Dispose() => _support.Dispose();
 
-    private DurableLedger Open(Action<string>? faultHook = null) => new(_path, _protector, _identity, _time, faultHook);
+    private DurableLedger Open(Action<string>? faultHook = null) => new(_path, _support.Protector, _support.Identity, _support.Time, faultHook);
 
     private static void Append(DurableLedger ledger, long sequence) =>
         ledger.Append(TestActions.Create(sequence), "PLANNED", new Dictionary<string, object?> { ["step"] = sequence });
