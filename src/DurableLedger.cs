@@ -331,9 +331,10 @@ public sealed partial class DurableLedger
         if (approvalNonce is not null && _approvalNonces.TryGetValue(approvalNonce, out var approvalOwner) && approvalOwner != actionId)
             throw new LedgerException($"Approval nonce binding changed at line {lineNumber}.");
         // On reload a boot sequence may repeat, because several records can belong to the same
-        // action. It may not go backwards, and a repeated sequence must keep the same action.
+        // action, and a known action's later record may follow a newer action's. A new action's
+        // sequence may not go backwards, and a repeated sequence must keep the same action.
         // Resolve is stricter and rejects any sequence that is not above the stored one.
-        if (_bootSequences.TryGetValue(bootId, out var bootBinding) && bootSequence < bootBinding.Sequence)
+        if (existing is null && _bootSequences.TryGetValue(bootId, out var bootBinding) && bootSequence < bootBinding.Sequence)
             throw new LedgerException($"Boot sequence moved backwards at line {lineNumber}.");
         if (_bootSequences.TryGetValue(bootId, out bootBinding) && bootSequence == bootBinding.Sequence && bootBinding.ActionId != actionId)
             throw new LedgerException($"Boot sequence was reused at line {lineNumber}.");

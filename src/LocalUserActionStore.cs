@@ -32,6 +32,8 @@ public sealed class LocalUserActionStore
     {
         byte[] canonical = CanonicalJson.Serialize(action.Root);
         byte[] protectedBytes = _protector.Protect(canonical);
+        // Set once this save has created its temp file, which a failed save then removes.
+        string? createdTemp = null;
         try
         {
             var record = new ProtectedLocalActionRecord(
@@ -51,6 +53,7 @@ public sealed class LocalUserActionStore
             });
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
                 {
+                    createdTemp = temp;
                     stream.Write(serialized);
                     // Flushed to disk before the rename, so a renamed record always has its
                     // content.
@@ -59,6 +62,12 @@ public sealed class LocalUserActionStore
             // Move without overwrite throws if the record already exists, so each action id is
             // saved at most once.
             File.Move(temp, path);
+        }
+        catch when (createdTemp is not null)
+        {
+            // A leftover temp file would make every later save of this action id fail.
+            File.Delete(createdTemp);
+            throw;
         }
         finally
         {

@@ -123,10 +123,10 @@ public sealed class ResponseEndpoint
             var receipt = await _broker.ExecuteAsync(actionRequest, cancellationToken).ConfigureAwait(false);
             await WriteAuthenticatedAsync(pipe, "action_receipt", new { accepted = true, receipt }, challenge, callerSid, actionRequest.RequestId, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception error) when (error is ContractException or AuthorizationException or IdempotencyException or ReplayException or ContainmentException or IdentityRotationException)
+        catch (Exception error) when (error is ContractException or JsonException or AuthorizationException or IdempotencyException or ReplayException or ContainmentException or IdentityRotationException)
         {
             // The caller receives only stable codes, never replay caches, boot integrity material or adapter detail.
-            string code = error switch { ContractException => "invalid_contract", AuthorizationException => "authorization_denied", IdempotencyException => "idempotency_conflict", ReplayException => "replay_denied", ContainmentException containment => containment.Code, IdentityRotationException => "identity_rotation_denied", _ => "request_denied" };
+            string code = error switch { ContractException or JsonException => "invalid_contract", AuthorizationException => "authorization_denied", IdempotencyException => "idempotency_conflict", ReplayException => "replay_denied", ContainmentException containment => containment.Code, IdentityRotationException => "identity_rotation_denied", _ => "request_denied" };
             // Denials carry no request id and a fixed message, so the receipt cannot echo anything
             // taken from the rejected request.
             await WriteAuthenticatedAsync(pipe, "denial_receipt", new { accepted = false, error = new { code, message = "The Response Service rejected this request." } }, challenge, callerSid, null, cancellationToken).ConfigureAwait(false);

@@ -35,11 +35,14 @@ public sealed class DurableLedgerTests : IDisposable
     public void AppendAndReopenKeepSequenceAndHead()
     {
         var ledger = Open();
-        Append(ledger, 1);
+        var older = TestActions.Create(1);
+        ledger.Append(older, "PLANNED", new Dictionary<string, object?>());
         Append(ledger, 5);
+        // A later step of the older action follows the newer action's record.
+        ledger.Append(older, "EXECUTING", new Dictionary<string, object?>());
 
         var reopened = Open();
-        Assert.Equal((2L, ledger.HeadMac), (reopened.Sequence, reopened.HeadMac));
+        Assert.Equal((3L, ledger.HeadMac), (reopened.Sequence, reopened.HeadMac));
         Assert.Equal((5L, 0L), (reopened.LastBootSequence("boot-1"), reopened.LastBootSequence("boot-2")));
     }
 
