@@ -124,7 +124,7 @@ internal static class LocalHandleTraversal
                 // Intermediate components get only read-attributes and traverse access. The
                 // caller's access and share mode apply to the final component only. SYNCHRONIZE is
                 // always added because synchronous non-alert I/O requires it.
-                uint access = (uint)(final ? desiredAccess | Synchronize : FileReadAttributes | FileTraverse | Synchronize);
+                uint access = final ? desiredAccess | Synchronize : FileReadAttributes | FileTraverse | Synchronize;
                 FileShare share = final ? shareMode : FileShare.Read;
                 // The directory and non-directory options make the open itself fail on a type
                 // mismatch. Any other kind adds neither option.
